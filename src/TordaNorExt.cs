@@ -936,7 +936,7 @@ namespace TordaNor
         {
             if (mw == null) return null;
 
-            ToolStrip ts = GetPrivateField<ToolStrip>(mw, "m_tbMain");
+            ToolStrip ts = GetPrivateField<ToolStrip>(mw, "m_toolMain");
             if (ts != null) return ts;
 
             string[] names = new string[]
