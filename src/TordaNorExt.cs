@@ -58,7 +58,7 @@ namespace TordaNor
         private Timer _activeDbTimer;
         private int _ecmDetectAttempts;
         private string _ecmDetectPath;
-        private string _activeDbPath;
+        private string _activeDbPath = string.Empty;
         private string _pendingOpenDocId;
         private bool _pendingOpenIsReadOnly;
         private bool _pendingOpenCheckedOut;
@@ -1332,7 +1332,6 @@ namespace TordaNor
                     return;
 
                 List<string> removedPaths = new List<string>();
-                EnsureLastEcmStatePersisted();
 
                 Type programType = Type.GetType("KeePass.Program, KeePass");
                 if (programType == null)
