@@ -141,13 +141,29 @@ namespace TordaNor
 
         private static object CreateDocCom()
         {
-            var t = Type.GetTypeFromProgID(ProgIdDoc, true);
-            return Activator.CreateInstance(t);
+            return CreateCom(ProgIdDoc);
         }
 
         private static object CreateDialogsCom()
         {
-            var t = Type.GetTypeFromProgID(ProgIdDialogs, true);
+            return CreateCom(ProgIdDialogs);
+        }
+
+        /// <summary>
+        /// Where the runtime has no COM activation (Mono), the object is created through Visual
+        /// Basic's CreateObject, which finds a class by its ProgId attribute.
+        /// </summary>
+        private static object CreateCom(string progId)
+        {
+            Type t;
+            try
+            {
+                t = Type.GetTypeFromProgID(progId, true);
+            }
+            catch (NotImplementedException)
+            {
+                return Microsoft.VisualBasic.Interaction.CreateObject(progId);
+            }
             return Activator.CreateInstance(t);
         }
 
