@@ -19,6 +19,9 @@ public class LorvoTroClientTests : IDisposable
     public void Dispose()
     {
         if (Directory.Exists(_store)) Directory.Delete(_store, true);
+        if (Directory.Exists(Store.TempRoot))
+            foreach (string temp in Directory.GetFiles(Store.TempRoot, _title, SearchOption.AllDirectories))
+                File.Delete(temp);
     }
 
     private string AddDocument(string content)
