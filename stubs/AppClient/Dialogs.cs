@@ -10,20 +10,8 @@ using Microsoft.VisualBasic;
 namespace AppClient
 {
     [ProgId("AppClient.Dialogs")]
-    public class Dialogs
+    public class Dialogs : ClientObject
     {
-        public string LastErrorText { get; private set; }
-
-        public Dialogs()
-        {
-            LastErrorText = string.Empty;
-        }
-
-        public void GetLastErrorText(ref string text)
-        {
-            text = LastErrorText;
-        }
-
         /// <summary>Lets the user choose a document and copies it to its temp file; non-zero when one was chosen.</summary>
         public int GetDocumentD(ref string folderId, ref string filePath, ref string title, ref bool cancelled,
             ref bool isReadOnly, ref string docId, ref bool useDefault, ref bool createFolder, ref bool askCheckOut)

@@ -6,20 +6,8 @@ using System.Runtime.InteropServices;
 namespace AppClient
 {
     [ProgId("AppClient.Doc")]
-    public class Doc
+    public class Doc : ClientObject
     {
-        public string LastErrorText { get; private set; }
-
-        public Doc()
-        {
-            LastErrorText = string.Empty;
-        }
-
-        public void GetLastErrorText(ref string text)
-        {
-            text = LastErrorText;
-        }
-
         /// <summary>Stores the file as the content of a checked-out document, and checks it in when asked.</summary>
         public int SaveDocByDocID(ref string docId, ref string fileName, ref bool isCheckIn)
         {
@@ -50,13 +38,8 @@ namespace AppClient
 
         private static int SetCheckedOut(string docId, bool checkedOut, ref int errNo, ref string errText)
         {
-            Document d = Store.Find(docId);
-            if (d == null)
-            {
-                errNo = 1;
-                errText = "Unknown document: " + docId;
-                return 0;
-            }
+            Document d = Find(docId, ref errNo, ref errText);
+            if (d == null) return 0;
             if (d.CheckedOut == checkedOut)
             {
                 errNo = 2;
@@ -70,15 +53,21 @@ namespace AppClient
 
         public int GetDocLocationAndTitle(ref string docId, ref string location, ref int errNo, ref string errText)
         {
+            Document d = Find(docId, ref errNo, ref errText);
+            if (d == null) return 0;
+            location = d.Location;
+            return 1;
+        }
+
+        private static Document Find(string docId, ref int errNo, ref string errText)
+        {
             Document d = Store.Find(docId);
             if (d == null)
             {
                 errNo = 1;
                 errText = "Unknown document: " + docId;
-                return 0;
             }
-            location = d.Location;
-            return 1;
+            return d;
         }
 
         public int GetDocIdByFileNameB(ref string fileName, ref string docId, ref bool readOnly, ref int version, ref int errNo, ref string errText)
