@@ -1332,6 +1332,8 @@ namespace TordaNor
                     return;
 
                 List<string> removedPaths = new List<string>();
+                if (_initialOpenDone)
+                    EnsureLastEcmStatePersisted();
 
                 Type programType = Type.GetType("KeePass.Program, KeePass");
                 if (programType == null)
