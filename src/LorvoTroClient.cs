@@ -229,7 +229,7 @@ namespace TordaNor
                     System.Reflection.BindingFlags.InvokeMethod,
                     null,
                     dialogs,
-                    new object[] { docId, (short)windowState, (bool)isReadOnly }
+                    new object[] { docId, windowState, isReadOnly }
                 );
 
                 // The cast assumes the COM method returns a boolean. Any other return type throws

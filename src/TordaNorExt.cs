@@ -81,14 +81,7 @@ namespace TordaNor
 
             // Entferne ccdms-Temppfade sowohl aus dem "Open Recent"-Dropdown (MostRecentlyUsed)
             // als auch aus dem Hauptmenü (Datei > Zuletzt verwendet).
-            RemoveKeePassRecentFiles(
-                path =>
-                {
-                    if (IsCcdmsTempPath(path))
-                        return true;
-                    return false;
-                },
-                true);
+            RemoveKeePassRecentFiles(IsCcdmsTempPath, true);
 
             LoadRecentEcmList();
             _menuIcon = LoadMenuImage();
