@@ -2067,32 +2067,32 @@ namespace TordaNor
                 ShowEcmError(ex, T("SaveFailedPrefix"));
             }
         }
-private void TryDetectEcmDocumentByFileName(string path)
-{
-    if (!ShouldAllowAutoEcm("auto-detect"))
-        return;
-    try
-    {
-        LorvoTroClient.DebugPopupStatic("TryDetectEcmDocumentByFileName", string.Format(
-            "path={0}", path));
-        var dms = new LorvoTroClient(_config);
-        string docId;
-        bool isReadOnly;
-        if (!dms.TryGetDocIdByFileName(path, out docId, out isReadOnly))
-            return;
-        UpdateRecentEcm(docId, dms);
-        MarkEcmOpened(docId, path, isReadOnly, !isReadOnly);
-        EnsureLastEcmStatePersisted();
-    }
-    catch (COMException ex)
-    {
-        DisableEcmAuto(ex.Message);
-    }
-    catch (Exception)
-    {
-        // ignore other errors
-    }
-}
+        private void TryDetectEcmDocumentByFileName(string path)
+        {
+            if (!ShouldAllowAutoEcm("auto-detect"))
+                return;
+            try
+            {
+                LorvoTroClient.DebugPopupStatic("TryDetectEcmDocumentByFileName", string.Format(
+                    "path={0}", path));
+                var dms = new LorvoTroClient(_config);
+                string docId;
+                bool isReadOnly;
+                if (!dms.TryGetDocIdByFileName(path, out docId, out isReadOnly))
+                    return;
+                UpdateRecentEcm(docId, dms);
+                MarkEcmOpened(docId, path, isReadOnly, !isReadOnly);
+                EnsureLastEcmStatePersisted();
+            }
+            catch (COMException ex)
+            {
+                DisableEcmAuto(ex.Message);
+            }
+            catch (Exception)
+            {
+                // ignore other errors
+            }
+        }
 
         private void ScheduleEcmDetect(string path)
         {
@@ -2135,32 +2135,32 @@ private void TryDetectEcmDocumentByFileName(string path)
             }
         }
 
-private bool TryDetectEcmDocumentByFileNameWithResult(string path)
-{
-    if (!ShouldAllowAutoEcm("auto-detect"))
-        return false;
-    try
-    {
-        var dms = new LorvoTroClient(_config);
-        string docId;
-        bool isReadOnly;
-        if (!dms.TryGetDocIdByFileName(path, out docId, out isReadOnly))
-            return false;
-        UpdateRecentEcm(docId, dms);
-        MarkEcmOpened(docId, path, isReadOnly, !isReadOnly);
-        EnsureLastEcmStatePersisted();
-        return true;
-    }
-    catch (COMException ex)
-    {
-        DisableEcmAuto(ex.Message);
-        return false;
-    }
-    catch
-    {
-        return false;
-    }
-}
+        private bool TryDetectEcmDocumentByFileNameWithResult(string path)
+        {
+            if (!ShouldAllowAutoEcm("auto-detect"))
+                return false;
+            try
+            {
+                var dms = new LorvoTroClient(_config);
+                string docId;
+                bool isReadOnly;
+                if (!dms.TryGetDocIdByFileName(path, out docId, out isReadOnly))
+                    return false;
+                UpdateRecentEcm(docId, dms);
+                MarkEcmOpened(docId, path, isReadOnly, !isReadOnly);
+                EnsureLastEcmStatePersisted();
+                return true;
+            }
+            catch (COMException ex)
+            {
+                DisableEcmAuto(ex.Message);
+                return false;
+            }
+            catch
+            {
+                return false;
+            }
+        }
 
         private void ShowEcmError(Exception ex, string prefix)
         {
